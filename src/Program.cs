@@ -14,9 +14,9 @@ Console.WriteLine($"Servidor MCP en {server.Url}");
 Console.WriteLine($"Token: {server.Token}");
 Console.WriteLine($"Configuración: {Path.Combine(McpServer.Folder, "mcp.json")}");
 Console.WriteLine("Órdenes: token (nuevo token), parar, iniciar, salir");
-while (Console.ReadLine() is { } line && line.Trim() != "salir")
+while (Console.ReadLine()?.Trim() is { } command && command != "salir")
 {
-    switch (line.Trim())
+    switch (command)
     {
         case "token":
             server.RegenerateToken();
