@@ -181,8 +181,7 @@ public sealed class McpServer
         // is answered without waiting for more bytes.
         int length = int.TryParse(headers.GetValueOrDefault("Content-Length"), out var l) ? l : 0;
         if (length > 8 * 1024 * 1024) throw new IOException("too big");
-        // The body starts after the four bytes of the blank line, for example headerEnd 120 gives
-        // a body start of 124.
+        // The body starts after the four bytes of the blank line.
         int bodyStart = headerEnd + 4;
         while (buffer.Count - bodyStart < length)
         {
