@@ -30,7 +30,7 @@ public sealed class McpServer
     public static string Folder => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Ply3D");
 
-    private static string ConfigPath => Path.Combine(Folder, "mcp.json");
+    public static string ConfigPath => Path.Combine(Folder, "mcp.json");
 
     public int Port { get; }
     public string Token { get; private set; }

@@ -12,7 +12,7 @@ if (!server.IsRunning)
 }
 Console.WriteLine($"Servidor MCP en {server.Url}");
 Console.WriteLine($"Token: {server.Token}");
-Console.WriteLine($"Configuración: {Path.Combine(McpServer.Folder, "mcp.json")}");
+Console.WriteLine($"Configuración: {McpServer.ConfigPath}");
 Console.WriteLine("Órdenes: token (nuevo token), parar, iniciar, salir");
 while (Console.ReadLine()?.Trim() is { } command && command != "salir")
 {
